@@ -1,0 +1,7 @@
+namespace Janus.Comms
+{
+	internal interface IServerRequestHandler
+	{		
+		void HandleResponse(string response);
+	}
+}

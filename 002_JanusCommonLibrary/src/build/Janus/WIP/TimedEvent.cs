@@ -1,0 +1,8 @@
+using Crestron.SimplSharp;
+
+
+namespace Janus.Timer
+{
+	internal delegate void TimerCallback(AsyncTimer firedBy);
+	
+}

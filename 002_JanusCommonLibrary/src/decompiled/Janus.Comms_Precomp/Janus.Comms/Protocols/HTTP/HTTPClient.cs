@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Crestron.SimplSharp.CrestronIO;
+using Crestron.SimplSharp.Net.Http;
+using Crestron.SimplSharp.Net;
+
+using Janus.Debug;
+
+namespace Janus.Comms
+{
+	internal class HTTPClient : HTTPClientBase
+	{
+		public override string DerivedGetRequest(string url, Dictionary<string, string> headers, out Dictionary<string, string> respHeaders)
+		{
+			string text = null;
+			respHeaders = new Dictionary<string, string>();
+			try
+			{
+
+				HttpClient httpClient = new HttpClient();
+				if (Username != null && Password != null)
+				{
+					if (headers == null || !headers.ContainsKey("Authorization")) {
+						httpClient.UserName = Username;
+						httpClient.Password = Password;
+					}
+				}
+				HttpClientRequest httpClientRequest = new HttpClientRequest();
+				httpClientRequest.Url = new UrlParser(url);
+				myDebugger.PrintLine("DerivedGetRequest - Parsed URL = " + httpClientRequest.Url);
+                if (headers == null)
+                {
+                    myDebugger.PrintLine("Headers are null");
+                }
+                else
+                {
+                    myDebugger.PrintLine("Request headers:");
+                    foreach (KeyValuePair<string, string> item in headers)
+                    {
+                        if (item.Key == "KeepAlive")
+                        {
+                            httpClient.KeepAlive = item.Value == "true";
+                        }
+                        else
+                        {
+                            httpClientRequest.Header.AddHeader(new HttpHeader(item.Key, item.Value));
+                        }
+                        myDebugger.PrintLine(item.Key + ": " + item.Value);
+                    }
+                }
+
+				HttpClientResponse httpClientResponse = httpClient.Dispatch(httpClientRequest);
+
+				if (httpClientResponse != null)
+				{
+                    if (httpClientResponse.Header == null)
+					{
+						myDebugger.PrintLine("Response has no headers");
+					} else {
+                        myDebugger.PrintLine("Response headers:");
+
+                        foreach (HttpHeader item2 in httpClientResponse.Header) {
+                            respHeaders[item2.Name] = item2.Value;
+                            myDebugger.PrintLine(item2.Name + ": " + item2.Value);
+                        }
+                    }
+					text = httpClientResponse.ContentString;
+				}
+			}
+			catch (HttpException e)
+			{
+				reportHttpError("GET", url, e);
+			}
+			catch (Exception ex)
+			{
+				myDebugger.PrintLine("Exception: " + ex.ToString());
+			}
+
+			return text;
+		}
+
+		public override string PostRequest(string url, string postData)
+		{
+			return PostRequest(url, postData, null);
+		}
+
+		/// <param name="headers">Accepts a Dictionary of headers, to be included in each Http request</param>
+		public override string PostRequest(string url, string postData, Dictionary<string, string> headers)
+		{
+			string text = null;
+
+			myDebugger.PrintLine("To Fetch: " + url);
+			byte[] data = ASCIIEncoding.ASCII.GetBytes(postData);
+			try
+			{
+				HttpClientRequest httpClientRequest = new HttpClientRequest();
+				HttpClient httpClient = new HttpClient();
+                var test = new UrlParser(url);
+				myDebugger.PrintLine("PostRequest url=" + url);
+				myDebugger.PrintLine("PostRequest postData=" + postData);
+
+                if (headers != null)
+				{
+					foreach (KeyValuePair<string, string> item2 in headers)
+					{
+						if (item2.Key == "User-Agent")
+						{
+							httpClient.UserAgent = item2.Value;
+						}
+						else if (item2.Key == "Content-Type")
+						{
+							httpClientRequest.Header.ContentType = item2.Value;
+						}
+						else if (item2.Key == "KeepAlive")
+						{
+							httpClient.KeepAlive = item2.Value == "true";
+						}
+						httpClientRequest.Header.SetHeaderValue(item2.Key, item2.Value);
+					}
+				}
+				httpClientRequest.RequestType = RequestType.Post;
+				httpClientRequest.ContentString = postData;
+				httpClientRequest.Url = new UrlParser(url);
+				HttpClientResponse httpClientResponse = httpClient.Dispatch(httpClientRequest);
+				myDebugger.PrintLine(httpClientResponse.ContentString);
+				text = httpClientResponse.ContentString;
+				if (string.IsNullOrEmpty(text)) {
+					text = httpClientResponse.Code.ToString();
+				}
+				httpClient.Dispose();
+			}
+			catch (HttpException e)
+			{
+				reportHttpError("POST", url, e);
+			}
+			catch (Exception ex)
+			{
+				myDebugger.PrintLine("Exception: " + ex.ToString());
+			}
+
+			myDebugger.PrintLine("Got response: " + text);
+			return text;
+		}
+	}
+
+}
