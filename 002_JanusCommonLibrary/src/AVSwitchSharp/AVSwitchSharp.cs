@@ -1,7 +1,5 @@
 using System;
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.Reflection;
-using Crestron.SimplSharp.CrestronIO;
 using System.Text;
 
 using Janus;

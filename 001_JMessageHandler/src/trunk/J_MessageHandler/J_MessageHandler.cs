@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 
-using J_Debug;
-using J_Timers;
+using Janus.Debug;
+using Janus.Timer;
 
 namespace J_MessageHandler
 {
@@ -23,7 +23,7 @@ namespace J_MessageHandler
         public event MessageTimedOutDelegate MessageTimedOutEvent { add { this._MessageTimedOutEvent += value; } remove { this._MessageTimedOutEvent -= value; } }
 
         private int _retryCmd = 0;
-        private J_Debugger.J_DebugSystem _debug = J_Debugger.CreateSubSystem(DebugSystem);
+        private Printer _debug = Manager.CreateSubSystem(DebugSystem);
 
 
         private MessageItem _currentMessage;
@@ -31,7 +31,7 @@ namespace J_MessageHandler
         private List<MessageItem> _lstMessages = new List<MessageItem>();
 
         private MessageItem _heartbeatMessage;
-        private J_Timer _PollingTimer = null;
+        private AsyncTimer _PollingTimer = null;
         private int _PollTime;
 
 
@@ -126,12 +126,12 @@ namespace J_MessageHandler
 
         private void StartNewPollTimer()
         {
-            this._PollingTimer = new J_Timer();
+            this._PollingTimer = new AsyncTimer();
             this._PollingTimer.Callback = TimerCalledBack;
             this._PollingTimer.CreateTimer(this._PollTime);
         }
 
-        private void TimerCalledBack(J_Timer from)
+        private void TimerCalledBack(AsyncTimer from)
         {
             this._debug.PrintLine("Heartbeat sent");
             SendNextMessage(this._heartbeatMessage);

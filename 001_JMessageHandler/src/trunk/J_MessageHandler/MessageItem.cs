@@ -1,5 +1,5 @@
-using J_Debug;
-using J_Timers;
+using Janus.Debug;
+using Janus.Timer;
 
 
 namespace J_MessageHandler
@@ -8,7 +8,7 @@ namespace J_MessageHandler
     {
         public MessageTimedOutDelegate OnTimeout = null;
 
-        private J_Timer _TimeoutTimer = null;
+        private AsyncTimer _TimeoutTimer = null;
         private int _Timeout = -1;
 
         private object _message;
@@ -58,7 +58,7 @@ namespace J_MessageHandler
 
             if (timeout > 0)
             {
-                this._TimeoutTimer = new J_Timer();
+                this._TimeoutTimer = new AsyncTimer();
                 this._Timeout = timeout;
             }
         }
@@ -78,7 +78,7 @@ namespace J_MessageHandler
                 this._TimeoutTimer.Stop();
         }
 
-        private void TimeoutCallback(J_Timer caller)
+        private void TimeoutCallback(AsyncTimer caller)
         {
             if (null != this.OnTimeout)
                 this.OnTimeout(this);

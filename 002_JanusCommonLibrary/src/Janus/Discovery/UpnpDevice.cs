@@ -1,7 +1,5 @@
 using Crestron.SimplSharp;
-using Crestron.SimplSharp.CrestronXml;
 using Crestron.SimplSharp.Net.Http;
-using Crestron.SimplSharp.CrestronIO;
 
 namespace Janus.Discovery
 {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using Crestron.SimplSharp.CrestronIO;
 using System.Threading;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.Net;
