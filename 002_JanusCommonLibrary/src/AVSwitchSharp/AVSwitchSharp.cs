@@ -225,7 +225,7 @@ namespace AVSwitchSharp
                 }
             }
             //check if the received message matches an outstanding message            
-            if (!string.IsNullOrEmpty(tag) && _ModelType == Model.OTHER)
+            if (!string.IsNullOrEmpty(tag) && (_ModelType == Model.OTHER || _ModelType == Model.SW62))
             {
                 _debug.PrintLine("compare resp: " + resp);
                 if ( resp.Contains(tag.Substring(tag.IndexOf("Resp:")+ ("Resp:".Length), (tag.Length - (tag.IndexOf("Resp:")+"Resp:".Length)))))

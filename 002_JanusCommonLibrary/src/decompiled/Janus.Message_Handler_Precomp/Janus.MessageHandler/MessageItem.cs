@@ -57,7 +57,7 @@ namespace Janus.MessageHandler
 		/// Construct a copy of a messageItem
 		/// </summary>
 		/// <param name="messageItem">MessageItem to be copied</param>
-		public MessageItem (MessageItem messageItem) : this(messageItem.Message,messageItem.Tag,messageItem.TagBlock,messageItem.Timeout,messageItem.ResponseExpectedWithFunction,messageItem.Retries,0){
+		public MessageItem (MessageItem messageItem) : this(messageItem.Message,messageItem.Tag,messageItem.TagBlock,messageItem.Timeout,messageItem.ResponseExpectedWithFunction,messageItem.Retries,messageItem.Priority){
 
 		}
 		

@@ -1,0 +1,98 @@
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using Janus.Comms;
+using Janus.MessageHandler;
+using Xunit;
+
+namespace AVSwitchSharp.Tests
+{
+    // Job 10: Janus.MessageHandler.MessageHandler, as AVSwitchCS and AVProConnectMsgHandler use it
+    public class MessageQueueTests
+    {
+        private const ushort OTHER = 1;
+
+        [Fact]
+        public void MessagesGoOutOneAtATimeWithTheDelayBetweenThem()
+        {
+            using (var rig = new Rig(9, OTHER))
+            {
+                rig.ConnectTcp();
+                rig.Driver.SetOutputToInput(1, 4, 1, "VIDEO");
+                rig.Driver.SetOutputToInput(2, 5, 1, "VIDEO");
+                rig.Driver.SetOutputToInput(3, 6, 1, "VIDEO");
+                rig.WaitFor("3 6 1 VIDEO");
+
+                Assert.Equal(new[] { "1 4 1 VIDEO", "2 5 1 VIDEO", "3 6 1 VIDEO" }, rig.Events.Skip(2));
+                Assert.InRange(rig.TimeOf("2 5 1 VIDEO") - rig.TimeOf("1 4 1 VIDEO"), 450, 4000);
+                Assert.InRange(rig.TimeOf("3 6 1 VIDEO") - rig.TimeOf("2 5 1 VIDEO"), 450, 4000);
+            }
+        }
+
+        [Fact]
+        public void NewMessageReplacesAQueuedOneWithItsTag()
+        {
+            using (var rig = new Rig(9, OTHER))
+            {
+                rig.ConnectTcp();
+                rig.Driver.SetOutputToInput(1, 1, 1, "VIDEO");
+                rig.Driver.SetOutputToInput(2, 2, 1, "VIDEO");
+                rig.Driver.SetOutputToInput(2, 5, 1, "VIDEO");
+                rig.Driver.SetOutputToInput(3, 3, 1, "VIDEO");
+                rig.WaitFor("3 3 1 VIDEO");
+
+                Assert.Equal(new[] { "1 1 1 VIDEO", "2 5 1 VIDEO", "3 3 1 VIDEO" }, rig.Events.Skip(2));
+                Assert.DoesNotContain("OUT2 VS IN2", rig.SwitcherLog.ToString());
+            }
+        }
+
+        private static AVProConnectMsgHandler ConnectHandler(Rig rig)
+        {
+            var tcp = new TCPSocketClient();
+            tcp.Initialise("127.0.0.1", rig.Switcher.Port, 32000);
+            var handler = new AVProConnectMsgHandler(rig.Driver);
+            handler.onConnectStateChanged += (newState, oldState) => rig.Record("handler " + newState);
+            handler.Initialize(tcp);
+            handler.OpenComms();
+            rig.WaitFor("handler " + MessageHandler.OPERATIONAL);
+            rig.ClearEvents();
+            return handler;
+        }
+
+        private static MessageItem Route(int output, int input, int priority)
+        {
+            return new MessageItem(Encoding.ASCII.GetBytes("A01SET OUT" + output + " VS IN" + input + "\r\n"),
+                "A01SET OUT" + output + " VS Resp:OUT" + output + " VS", BlockTagsType.NONE, 5000, -1, priority);
+        }
+
+        [Fact]
+        public void HigherPriorityGoesFirst()
+        {
+            using (var rig = new Rig(9, OTHER))
+            {
+                AVProConnectMsgHandler handler = ConnectHandler(rig);
+                handler.SendMessage(Route(1, 1, 0));
+                handler.SendMessage(Route(2, 2, 0));
+                handler.SendMessage(Route(3, 3, 5));
+                rig.WaitFor("2 2 1 VIDEO");
+
+                Assert.Equal(new[] { "1 1 1 VIDEO", "3 3 1 VIDEO", "2 2 1 VIDEO" }, rig.Events);
+            }
+        }
+
+        [Fact]
+        public void UnansweredMessageIsRetriedThenTheHandlerReconnects()
+        {
+            using (var rig = new Rig(9, OTHER))
+            {
+                AVProConnectMsgHandler handler = ConnectHandler(rig);
+                handler.SendMessage(new MessageItem(Encoding.ASCII.GetBytes("A01GET NOTHING\r\n"), "A01GET NOTHING Resp:NEVER", 300, 1));
+                rig.WaitFor("handler " + MessageHandler.OPERATIONAL);
+
+                Assert.Equal(2, Regex.Matches(rig.SwitcherLog.ToString(), "received: A01GET NOTHING").Count);
+                Assert.Equal("handler 0", rig.Events.First());
+                Assert.Equal(new[] { "handler 1", "handler 2", "handler " + MessageHandler.OPERATIONAL }, rig.Events.Skip(rig.Events.Length - 3));
+            }
+        }
+    }
+}
