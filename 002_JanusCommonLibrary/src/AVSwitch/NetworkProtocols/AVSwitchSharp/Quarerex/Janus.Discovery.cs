@@ -21,7 +21,15 @@ namespace Janus.Discovery
         private AsyncTimer _PollingTimer;
 
         public UpnpDiscoverer()
-        {}
+        {
+            SearchAddress = "239.255.255.250";
+            httpFetch.Initialise(null, null, null);
+        }
+
+        /// <summary>
+        /// The address the M-SEARCH goes to, the UPnP multicast group unless set
+        /// </summary>
+        public string SearchAddress { get; set; }
 
 
         private UDP udp = new UDP();
@@ -51,7 +59,7 @@ namespace Janus.Discovery
             //see http://www.upnp-hacks.org/upnp.html for more information on the UPnP protocol
             udp.DataRX += DataReceive;
             udp.SocketStatusChange += OnConnectionChange;
-            udp.ConnectTo("239.255.255.250", 1900);
+            udp.ConnectTo(SearchAddress, 1900);
         }
 
         /// <summary>
@@ -68,7 +76,7 @@ namespace Janus.Discovery
                 _discoveryOn = true;
                 MSearch();
             }
-            else if (Socket.J_SocketStatus.NOT_CONNECTED == status)
+            else if (Socket.J_SocketStatus.DISCONNECTED == status)
             {
                 _discoveryOn = false;
                 if (_PollingTimer != null)
