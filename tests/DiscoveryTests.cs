@@ -22,27 +22,8 @@ namespace AVSwitchSharp.Tests
         public void DiscoveryFetchesTheDescriptionOfADeviceThatAnswersAndStops()
         {
             IPAddress deviceAddress = IPAddress.Parse("127.0.0.2");
-            var descriptionServer = new TcpListener(deviceAddress, 0);
-            descriptionServer.Start();
-            int httpPort = ((IPEndPoint)descriptionServer.LocalEndpoint).Port;
-            Task.Run(() =>
-            {
-                using (TcpClient client = descriptionServer.AcceptTcpClient())
-                {
-                    NetworkStream stream = client.GetStream();
-                    var buffer = new byte[4096];
-                    string request = "";
-                    while (!request.Contains("\r\n\r\n"))
-                    {
-                        request += Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer, 0, buffer.Length));
-                    }
-                    byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/xml\r\nContent-Length: " +
-                        DESCRIPTION.Length + "\r\nConnection: close\r\n\r\n" + DESCRIPTION);
-                    stream.Write(answer, 0, answer.Length);
-                }
-            });
-
             // The device shares port 1900 with the searcher: it listens on its own address and answers from another socket
+            using (var descriptionServer = new LoopbackHttpServer(deviceAddress, request => "Content-Type: text/xml\r\n\r\n" + DESCRIPTION))
             using (var device = new UdpClient())
             using (var answers = new UdpClient(new IPEndPoint(deviceAddress, 0)))
             {
@@ -54,8 +35,8 @@ namespace AVSwitchSharp.Tests
                     while (!Encoding.ASCII.GetString(device.Receive(ref searcher)).StartsWith("M-SEARCH"))
                     {
                     }
-                    byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\nLOCATION: http://127.0.0.2:" +
-                        httpPort + "/description.xml\r\nST: upnp:rootdevice\r\n\r\n");
+                    byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\nLOCATION: " +
+                        descriptionServer.Url("/description.xml") + "\r\nST: upnp:rootdevice\r\n\r\n");
                     answers.Send(answer, answer.Length, searcher);
                 });
 
@@ -78,7 +59,6 @@ namespace AVSwitchSharp.Tests
 
                 discoverer.StopDiscovery();
                 Assert.False(discoverer.DiscoveryOn);
-                descriptionServer.Stop();
             }
         }
     }
