@@ -1,11 +1,13 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Janus.Comms;
 using Xunit;
 
@@ -107,7 +109,7 @@ namespace AVSwitchSharp.Tests
         }
 
         [Fact]
-        public void ServerHandsEachQueryStringToItsHandlerUntilStopped()
+        public async Task ServerHandsEachQueryStringToItsHandlerUntilStopped()
         {
             int port = FreePort();
             var handler = new QueryStrings();
@@ -115,11 +117,11 @@ namespace AVSwitchSharp.Tests
             server.Initialise(port, handler);
             using (var http = new System.Net.Http.HttpClient())
             {
-                http.GetAsync("http://127.0.0.1:" + port + "/press?button=3&held=1").Result.Dispose();
+                (await http.GetAsync("http://127.0.0.1:" + port + "/press?button=3&held=1")).Dispose();
                 Assert.Equal(new[] { "button=3&held=1" }, handler.Received);
 
                 server.StopListener();
-                Assert.ThrowsAny<System.Exception>(() => http.GetAsync("http://127.0.0.1:" + port + "/press?button=4").Result);
+                await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync("http://127.0.0.1:" + port + "/press?button=4"));
                 Assert.Single(handler.Received);
             }
         }
