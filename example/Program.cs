@@ -58,15 +58,22 @@ namespace AVSwitchExample
                     continue;
                 }
                 var values = new object[parameters.Length];
-                ushort number = 0;
                 for (int i = 0; i < parameters.Length; i++)
                 {
                     Type type = parameters[i].ParameterType;
-                    if (type == typeof(ushort) && !ushort.TryParse(words[i + 1], out number))
+                    ushort number;
+                    if (type == typeof(ushort))
                     {
-                        return false;
+                        if (!ushort.TryParse(words[i + 1], out number))
+                        {
+                            return false;
+                        }
+                        values[i] = number;
                     }
-                    values[i] = type == typeof(ushort) ? number : type == typeof(string) ? words[i + 1] : (object)(SimplSharpString)words[i + 1];
+                    else
+                    {
+                        values[i] = type == typeof(string) ? words[i + 1] : (object)(SimplSharpString)words[i + 1];
+                    }
                 }
                 method.Invoke(avSwitch, values);
                 return true;
