@@ -8,6 +8,7 @@
 //
 // The switcher's address is where the serial port goes (CreateSerialConnection).
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
@@ -102,9 +103,16 @@ namespace AVSwitchExample
             {
                 var buffer = new byte[4096];
                 int count;
-                while ((count = _stream.Read(buffer, 0, buffer.Length)) > 0)
+                try
                 {
-                    avSwitch.SetSerialRx(Encoding.ASCII.GetString(buffer, 0, count));
+                    while ((count = _stream.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        avSwitch.SetSerialRx(Encoding.ASCII.GetString(buffer, 0, count));
+                    }
+                }
+                catch (IOException)
+                {
+                    // the switcher dropped the link
                 }
             }) { IsBackground = true }.Start();
         }

@@ -27,6 +27,7 @@ namespace AVProSwitcher
         private readonly Dictionary<string, int> _routes = new Dictionary<string, int>();
         private readonly List<TcpClient> _clients = new List<TcpClient>();
         private readonly TextWriter _log;
+        private bool _stopped;
 
         /// <param name="log">Where it prints what it receives and what it answers</param>
         public Switcher(int port, int outputs, TextWriter log)
@@ -63,14 +64,19 @@ namespace AVProSwitcher
                         TcpClient client = _listener.AcceptTcpClient();
                         lock (_clients)
                         {
+                            if (_stopped)
+                            {
+                                client.Close();
+                                return;
+                            }
                             _clients.Add(client);
                         }
                         new Thread(() => Serve(client)) { IsBackground = true }.Start();
                     }
                 }
-                catch (SocketException)
+                catch (Exception e) when (e is SocketException || e is InvalidOperationException)
                 {
-                    // stopped
+                    // stopped, perhaps before the first accept
                 }
             }) { IsBackground = true }.Start();
         }
@@ -83,6 +89,7 @@ namespace AVProSwitcher
             _listener.Stop();
             lock (_clients)
             {
+                _stopped = true;
                 _clients.ForEach(client => client.Close());
             }
         }
@@ -111,9 +118,9 @@ namespace AVProSwitcher
                     }
                 }
             }
-            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException)
             {
-                // connection dropped
+                // connection dropped, perhaps before it was served
             }
             client.Close();
         }
