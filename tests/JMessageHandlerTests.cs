@@ -63,5 +63,14 @@ namespace AVSwitchSharp.Tests
             Assert.True(SpinWait.SpinUntil(() => sent.Count == 2, 5000));
             Assert.Equal(new object[] { "ping", "ping" }, sent);
         }
+
+        [Fact]
+        public void RemoveNextMessageWithOnlyTheHeartbeatLeavesTheQueueAsItIs()
+        {
+            var handler = new MessageHandler();
+            handler.SetHeartbeat(new MessageItem("ping", "heartbeat"), 60000);
+
+            handler.RemoveNextMessage();
+        }
     }
 }

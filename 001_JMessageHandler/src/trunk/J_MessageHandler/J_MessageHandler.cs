@@ -99,19 +99,20 @@ namespace J_MessageHandler
 
         private void SendNextMessage(MessageItem msgItmToSend)
         {
-            if (this._currentMessage == null && null != this._MessageReadyEvent)
-            {
-                _currentMessage = msgItmToSend;
-                _currentMessage.OnTimeout = MessageTimedOut;
-                _currentMessage.StartSending();
-                this._debug.PrintLine("Message ready to send: " + this._currentMessage.Tag);
-                this._MessageReadyEvent.Invoke(this._currentMessage);
-            }
-            else
-            {
-                this._debug.PrintLine("SendNextMessage: " + (null != _currentMessage ? _currentMessage.Tag : null));
-                this._debug.PrintLine("Busy");
-            }
+            lock (_lstMessages)
+                if (this._currentMessage == null && null != this._MessageReadyEvent)
+                {
+                    _currentMessage = msgItmToSend;
+                    _currentMessage.OnTimeout = MessageTimedOut;
+                    _currentMessage.StartSending();
+                    this._debug.PrintLine("Message ready to send: " + this._currentMessage.Tag);
+                    this._MessageReadyEvent.Invoke(this._currentMessage);
+                }
+                else
+                {
+                    this._debug.PrintLine("SendNextMessage: " + (null != _currentMessage ? _currentMessage.Tag : null));
+                    this._debug.PrintLine("Busy");
+                }
         }
 
         private void MessageTimedOut(MessageItem msg)
@@ -145,7 +146,8 @@ namespace J_MessageHandler
                                            .Select(y => y.Last())
                                            .ToList();
 
-                this._lstMessages = lstQuery;
+                this._lstMessages.Clear();
+                this._lstMessages.AddRange(lstQuery);
 
                 _retryCmd++;
                 this._currentMessage = null;
@@ -177,8 +179,8 @@ namespace J_MessageHandler
 
         public void RemoveNextMessage()
         {
-            if (null != this._heartbeatMessage)
-            _lstMessages.Remove(_lstMessages.Where(x => x.Tag != this._heartbeatMessage.Tag).First());
+            lock (_lstMessages)
+                _lstMessages.Remove(_lstMessages.FirstOrDefault(x => null == this._heartbeatMessage || x.Tag != this._heartbeatMessage.Tag));
 
             // Done this stop the retry messages from being removed to soon.
             this._retryCmd = 0;
