@@ -53,6 +53,22 @@ namespace AVSwitchSharp.Tests
         }
 
         [Fact]
+        public void SerialReplySplitAfterItsCarriageReturnIsTakenWhole()
+        {
+            using (var rig = new Rig(9, OTHER))
+            {
+                rig.Driver.TheSerialTXDelegate = text => rig.Record("tx " + text);
+                rig.Driver.CreateSerialConnection();
+                rig.Driver.SetOutputToInput(1, 2, 1, "VIDEO");
+                rig.WaitFor("tx A01SET OUT1 VS IN2\r\n");
+
+                rig.Driver.SetSerialRx("OUT1 VS IN2\r");
+                rig.Driver.SetSerialRx("\n");
+                rig.WaitFor("1 2 1 VIDEO");
+            }
+        }
+
+        [Fact]
         public void GetStatusReportsEveryOutputAndThePollRepeatsItWhenIdle()
         {
             using (var rig = new Rig(9, OTHER))
@@ -69,6 +85,18 @@ namespace AVSwitchSharp.Tests
                 rig.ClearEvents();
                 rig.WaitFor("9 1 1 AUDIO MV", 15000);
                 Assert.Contains("1 1 1 VIDEO", rig.Events);
+            }
+        }
+
+        [Fact]
+        public void Mx1616StatusWithoutUnitsReportsUnitZeroForEveryType()
+        {
+            using (var rig = new Rig(16, MX1616))
+            {
+                rig.ConnectTcp();
+                rig.Driver.GetStatus();
+                rig.WaitFor("16 1 0 AUDIO");
+                Assert.Equal(32, rig.Events.Count(e => e.Contains(" 1 0 ")));
             }
         }
 
@@ -91,16 +119,16 @@ namespace AVSwitchSharp.Tests
             using (var rig = new Rig(16, MX1616))
             {
                 rig.ConnectTcp();
-                rig.Driver.SetOutputToInput(16, 1, 1, "VIDEO");
+                rig.Driver.SetOutputToInput(17, 1, 1, "VIDEO");
                 rig.Driver.SetOutputToInput(1, 17, 1, "VIDEO");
                 rig.Driver.SetOutputToInput(1, 1, 4, "VIDEO");
-                rig.Driver.SetOutputToInput(15, 16, 3, "AUDIO");
+                rig.Driver.SetOutputToInput(16, 16, 3, "AUDIO");
                 rig.Driver.SetOutputToInput(2, 3, 1, "AUDIO MV");
                 rig.WaitFor("2 3 1 AUDIO MV");
-                Assert.Equal(new[] { "15 16 3 AUDIO", "2 3 1 AUDIO MV" }, rig.Events.Skip(2));
+                Assert.Equal(new[] { "16 16 3 AUDIO", "2 3 1 AUDIO MV" }, rig.Events.Skip(2));
                 string log = rig.SwitcherLog.ToString();
                 Assert.DoesNotContain("IN17", log);
-                Assert.DoesNotContain("OUT16", log);
+                Assert.DoesNotContain("OUT17", log);
                 Assert.DoesNotContain("A04", log);
 
                 rig.Driver.setModule(OTHER);
@@ -132,14 +160,14 @@ namespace AVSwitchSharp.Tests
             using (var rig = new Rig(16, MX1616))
             {
                 rig.ConnectTcp();
-                rig.Driver.SetHDMIstreamMX1616(1, 0, 1);
-                rig.Driver.SetHDBTstreamMX1616(2, 1, 1);
-                rig.Driver.SendPassthroughMX1616(3, "POWER ON", 1, 9600);
-                rig.Driver.SetAudioExEnDis(4, 1, 1);
+                rig.Driver.SetHDMIstreamMX1616(16, 0, 1);
+                rig.Driver.SetHDBTstreamMX1616(16, 1, 1);
+                rig.Driver.SendPassthroughMX1616(16, "POWER ON", 1, 9600);
+                rig.Driver.SetAudioExEnDis(16, 1, 1);
                 rig.Driver.SetAudioExSetting(2, 1);
                 rig.Driver.SetAudioExModeMX1616(1, 1);
-                AssertEachCompletes(rig, "A01SET OUT1 HP STREAM OFF", "A01SET OUT2 TP STREAM ON",
-                    "A01SET RS PTH OUT3 LEN8 BR9600", "POWER ON", "A01SET OUT4 EXA EN", "A01SET EXA MODE2", "A01SET EXAMX  MODE1");
+                AssertEachCompletes(rig, "A01SET OUT16 HP STREAM OFF", "A01SET OUT16 TP STREAM ON",
+                    "A01SET RS PTH OUT16 LEN8 BR9600", "POWER ON", "A01SET OUT16 EXA EN", "A01SET EXA MODE2", "A01SET EXAMX  MODE1");
             }
         }
 
@@ -174,13 +202,16 @@ namespace AVSwitchSharp.Tests
         [Fact]
         public void VideoWallCommandsEachComplete()
         {
-            using (var rig = new Rig(16, MX1616))
+            foreach (ushort model in new[] { MX1616, OTHER })
             {
-                rig.ConnectTcp();
-                rig.Driver.SetVideoWallPreset(2, 1);
-                rig.Driver.RecallVideoWallPreset(2, 1);
-                rig.Driver.SetVideoWall("SET VW MODE1", 1);
-                AssertEachCompletes(rig, "A01 SET VW SSM2", "A01SET VW PSM2", "A01SET VW MODE1");
+                using (var rig = new Rig(16, model))
+                {
+                    rig.ConnectTcp();
+                    rig.Driver.SetVideoWallPreset(2, 1);
+                    rig.Driver.RecallVideoWallPreset(2, 1);
+                    rig.Driver.SetVideoWall("SET VW MODE1", 1);
+                    AssertEachCompletes(rig, "A01SET VW SSM2", "A01SET VW PSM2", "A01SET VW MODE1");
+                }
             }
         }
 

@@ -313,7 +313,7 @@ namespace AVSwitchSharp
             {
                 if (_numberOfUnits == 0)
                 {
-                    _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 VS\r\n"), "", 10 * 1000));
+                    _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 VS\r\n"), "A00STATUS1 Resp:OUT9 VS", 10 * 1000));
                     _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 AS IN\r\n"), "A00STATUS2 Resp:OUT9 AS", 10 * 1000));
                 }
                 else
@@ -353,7 +353,7 @@ namespace AVSwitchSharp
             }
             else if (_ModelType == Model.MX1616)
             {
-                if (output < 0 || output > 15 || input < 1 || input > 16 || devNum < 0 || devNum > 3)
+                if (output < 0 || output > 16 || input < 1 || input > 16 || devNum < 0 || devNum > 3)
                 {
                     _debug.PrintLine("Input and/or output out of bounds");
                     return;
@@ -397,7 +397,7 @@ namespace AVSwitchSharp
         {
             if (_ModelType == Model.MX1616)
             {
-                if (output < 0 || output > 15 || devNum < 0 || devNum > 9)
+                if (output < 0 || output > 16 || devNum < 0 || devNum > 9)
                 {
                     _debug.PrintLine("Input and/or output out of bounds");
                     return;
@@ -416,7 +416,7 @@ namespace AVSwitchSharp
         {
             if (_ModelType == Model.MX1616)
             {
-                if (output < 0 || output > 15 || devNum < 0 || devNum > 9)
+                if (output < 0 || output > 16 || devNum < 0 || devNum > 9)
                 {
                     _debug.PrintLine("Input and/or output out of bounds");
                     return;
@@ -431,7 +431,7 @@ namespace AVSwitchSharp
         {
             if (_ModelType == Model.MX1616)
             {
-                if (output < 0 || output > 15 || devNum < 0 || devNum > 9)
+                if (output < 0 || output > 16 || devNum < 0 || devNum > 9)
                 {
                     _debug.PrintLine("Input and/or output out of bounds");
                     return;
@@ -458,7 +458,7 @@ namespace AVSwitchSharp
             }
             else if (_ModelType == Model.MX1616)
             {
-                if (output < 0 || output > 15 || devNum < 0 || devNum > 9)
+                if (output < 0 || output > 16 || devNum < 0 || devNum > 9)
                 {
                     _debug.PrintLine("Input and/or output out of bounds");
                     return;
@@ -558,22 +558,22 @@ namespace AVSwitchSharp
 
         public void SetVideoWallPreset(ushort preset, ushort devNum)
 		{
-            string theCmd = "A0" + devNum + " SET VW SSM" + preset + "\r\n";
+            string theCmd = "A0" + devNum + "SET VW SSM" + preset + "\r\n";
             _debug.PrintLine("Queueing = " + theCmd);
-            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(theCmd), "A0" + devNum + "SET VW PSM", 5000));
+            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(theCmd), "A0" + devNum + "SET VW SSM Resp:VW SSM", 5000));
 		}
         public void RecallVideoWallPreset(ushort preset, ushort devNum)
         {
             string theCmd = "A0" + devNum + "SET VW PSM" + preset + "\r\n";
             _debug.PrintLine("Queueing = " + theCmd);
-            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(theCmd), "A0" + devNum + "SET VW PSM", 5000));
+            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(theCmd), "A0" + devNum + "SET VW PSM Resp:VW PSM", 5000));
         }
 
         public void SetVideoWall(SimplSharpString cmd, ushort devNum)
         {
             string theCmd = "A0" + devNum + cmd.ToString() + "\r\n";
             _debug.PrintLine("Queueing = " + theCmd);
-            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(theCmd), "A0" + devNum, 5000));
+            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(theCmd), "A0" + devNum + "SET VW Resp:VW", 5000));
         }
 		#endregion
         public void CreateTCPConnection(string Ip_Address, ushort Port)

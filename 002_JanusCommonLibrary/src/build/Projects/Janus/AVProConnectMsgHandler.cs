@@ -64,7 +64,7 @@ namespace AVSwitchSharp
 				
 			// Find the end of message
 			int messageEnd = inputBuffer.IndexOf("\r");
-			if (messageEnd != -1 && inputBuffer.Length > 1)
+			if (messageEnd != -1 && inputBuffer.Length > messageEnd + 1)
 			{
 				responseStartFound = true;
 				string actualReceipt = inputBuffer.Substring(0, messageEnd + 2);

@@ -22,6 +22,7 @@ namespace Janus.MessageHandler
 
 		public MessageItem ()
 		{
+            _debug = Manager.CreatePrinter(this);
 		}
 
 		public MessageTimedOutDelegate OnTimeout;

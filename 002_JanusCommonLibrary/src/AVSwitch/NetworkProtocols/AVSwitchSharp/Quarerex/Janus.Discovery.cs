@@ -57,6 +57,8 @@ namespace Janus.Discovery
             //This class relies on a 239.255.255.250:1900 ConnectionUDP object to receive responses
             //It will also send the discovery messages
             //see http://www.upnp-hacks.org/upnp.html for more information on the UPnP protocol
+            udp.DataRX -= DataReceive;
+            udp.SocketStatusChange -= OnConnectionChange;
             udp.DataRX += DataReceive;
             udp.SocketStatusChange += OnConnectionChange;
             udp.ConnectTo(SearchAddress, 1900);

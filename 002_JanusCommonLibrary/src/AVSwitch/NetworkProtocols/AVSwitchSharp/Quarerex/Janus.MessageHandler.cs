@@ -248,6 +248,7 @@ namespace Janus.MessageHandler
             // tail towards the HEAD until we encounter a message with higher or
             // equal priority.
 
+            long firstQueueAge;
             try
             {
                 _debug.PrintLine("Locking queue to add message");
@@ -262,6 +263,7 @@ namespace Janus.MessageHandler
                 }
                 insertHere.markAsQueued();
                 _lstMessages.Insert(idx, insertHere);
+                firstQueueAge = _lstMessages.First().getQueueAge();
                 _debug.PrintLine("Message added to queue: " + msgItm.Tag + " at " + idx + " of " + _lstMessages.Count);
             }
             finally
@@ -270,7 +272,7 @@ namespace Janus.MessageHandler
                 _debug.PrintLine("Unlocked queue after add message");
             }
             _debug.PrintLine("_connectState  " + _connectState + "   _commsOpen " + _commsOpen);
-            if (_currentMessage != null && _lstMessages.Count > 0 && _lstMessages.First().getQueueAge() > 120)
+            if (_currentMessage != null && firstQueueAge > 120)
             {
                 _debug.PrintLine("Queue has been blocked for 2 minutes. Cancelling wait for response to " +
                                  _currentMessage.Message.ToString());
@@ -336,6 +338,10 @@ namespace Janus.MessageHandler
         protected virtual void OnConnected()
         {
             SetConnectState(OPERATIONAL);
+            if (_lstMessages.Count > 0)
+            {
+                SendNextMessage();
+            }
             if (PING_TIME_PERIOD > 0)
             {
                 // Start our 'ping' timer for heart beat
@@ -399,6 +405,7 @@ namespace Janus.MessageHandler
             if (_currentMessage != null)
             {
                 if (_currentMessage.TagBlock == BlockTagsType.BLOCKEND ||
+                    _currentMessage.TagBlock == BlockTagsType.SINGLE ||
                     _currentMessage.TagBlock == BlockTagsType.NONE)
                 {
                     // A whole response completed and we have now sent another command
@@ -598,6 +605,7 @@ namespace Janus.MessageHandler
                 if (_delayBetweenMessagesTimer != null)
                 {
                     _delayBetweenMessagesTimer.Stop();
+                    _delayBetweenMessagesTimer = null;
                 }
             }
         }
@@ -722,7 +730,7 @@ namespace Janus.MessageHandler
                 var allOk = true;
                 //process all the input in the buffer
                 nextInputBuffer = _inputBuffer;
-                while (nextInputBuffer != null)
+                while (!string.IsNullOrEmpty(nextInputBuffer))
                 {
                     bool more = false;
                     bool hasMore = false;
@@ -949,7 +957,7 @@ namespace Janus.MessageHandler
             {
                 StopEchoTimer();
                 _echoTimer = new AsyncTimer("EchoTimer");
-                _echoTimer.Callback += _onSendHeartbeat;
+                _echoTimer.Callback += EchoTimeOut;
                 _echoTimer.CreateTimer(ECHO_CHAR_CONNECTION_TIMEOUT);
             }
         }
@@ -957,7 +965,7 @@ namespace Janus.MessageHandler
         /**
          * Dummy echo timer that just sends whatever character we think shouldve been echo'ed back.
          */
-        private void EchoTimeOut()
+        private void EchoTimeOut(AsyncTimer firedBy)
         {
             StartEchoTimer();
 
