@@ -1,8 +1,10 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using AVProSwitcher;
 using AVSwitchExample;
+using Janus.Comms;
 using Xunit;
 
 namespace AVSwitchSharp.Tests
@@ -35,6 +37,17 @@ namespace AVSwitchSharp.Tests
                 rig.WaitFor("state 1", 10000);
                 Assert.Equal(new[] { "status CONNECTED", "state 1" }, rig.Events);
             }
+        }
+
+        [Fact]
+        public void SendingOverATcpLinkThatIsDownReportsNothingSent()
+        {
+            var tcp = new TCPSocketClient();
+            var sent = new List<int>();
+            tcp.DataTX += (socket, count) => sent.Add(count);
+            tcp.SendData(new byte[] { 1 });
+            tcp.SendDataASync(new byte[] { 1 });
+            Assert.Equal(new[] { 0, 0 }, sent);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -21,31 +22,34 @@ namespace AVSwitchSharp.Tests
             return string.Concat(MD5.HashData(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
         }
 
-        // A device that asks for a digest, checks it, then hands out a session cookie
-        private static string Device(string request)
+        // A device that asks for a digest in the challenge header named, checks it, then hands out a session cookie
+        private static Func<string, string> Device(string challenge)
         {
-            Match digest = Regex.Match(request, "Authorization: Digest username=\"admin\",realm=\"dev\",nonce=\"n0nce\"," +
-                "uri=\"(/[^\"]*)\",qop=\"auth\",nc=(\\w+),cnonce=\"(\\w+)\",response=\"(\\w+)\"");
-            if (request.StartsWith("POST"))
+            return request =>
             {
-                return "\r\nposted " + request.Substring(request.IndexOf("\r\n\r\n") + 4);
-            }
-            if (request.Contains("Cookie: session_id=S1"))
-            {
-                return "\r\nstatus ok";
-            }
-            if (digest.Success && digest.Groups[4].Value == Md5(Md5("admin:dev:secret") + ":n0nce:" + digest.Groups[2].Value + ":" +
-                digest.Groups[3].Value + ":auth:" + Md5("GET:" + digest.Groups[1].Value)))
-            {
-                return "Set-Cookie: session_id=S1; Path=/\r\n\r\nwelcome";
-            }
-            return "XWWW-Authenticate: Digest realm=\"dev\",nonce=\"n0nce\",qop=\"auth\"\r\n\r\nlog in";
+                Match digest = Regex.Match(request, "Authorization: Digest username=\"admin\",realm=\"dev\",nonce=\"bjBuY2U=\"," +
+                    "uri=\"(/[^\"]*)\",qop=\"auth\",nc=(\\w+),cnonce=\"(\\w+)\",response=\"(\\w+)\"");
+                if (request.StartsWith("POST"))
+                {
+                    return "\r\nposted " + request.Substring(request.IndexOf("\r\n\r\n") + 4);
+                }
+                if (request.Contains("Cookie: session_id=S1"))
+                {
+                    return "\r\nstatus ok";
+                }
+                if (digest.Success && digest.Groups[4].Value == Md5(Md5("admin:dev:secret") + ":bjBuY2U=:" + digest.Groups[2].Value + ":" +
+                    digest.Groups[3].Value + ":auth:" + Md5("GET:" + digest.Groups[1].Value)))
+                {
+                    return "Set-Cookie: session_id=S1; Path=/\r\n\r\nwelcome";
+                }
+                return challenge + ": Digest realm=\"dev\", nonce=\"bjBuY2U=\", qop=\"auth\"\r\n\r\nlog in";
+            };
         }
 
         [Fact]
         public void GetAnswersTheDigestChallengeKeepsTheSessionCookieAndPosts()
         {
-            using (var device = new LoopbackHttpServer(IPAddress.Loopback, Device))
+            using (var device = new LoopbackHttpServer(IPAddress.Loopback, Device("XWWW-Authenticate")))
             {
                 var client = new HTTPClient();
                 client.Initialise("admin", "secret");
@@ -55,12 +59,19 @@ namespace AVSwitchSharp.Tests
                 Assert.Equal("status ok", client.GetRequest(device.Url("/status"), null));
                 Assert.Equal("posted level=3", client.PostRequest(device.Url("/volume"), "level=3"));
             }
+            using (var device = new LoopbackHttpServer(IPAddress.Loopback, Device("WWW-Authenticate")))
+            {
+                var client = new HTTPClient();
+                client.Initialise("admin", "secret");
+
+                Assert.Equal("welcome", client.GetRequest(device.Url("/login"), null));
+            }
         }
 
         [Fact]
         public void AsCommsInterfaceSendDataHandsTheReplyOn()
         {
-            using (var device = new LoopbackHttpServer(IPAddress.Loopback, Device))
+            using (var device = new LoopbackHttpServer(IPAddress.Loopback, Device("XWWW-Authenticate")))
             {
                 var client = new HTTPClient();
                 client.Initialise("admin", "secret");
@@ -68,10 +79,12 @@ namespace AVSwitchSharp.Tests
                 client.onReceivedFromNetwork += data => received.Add(Encoding.ASCII.GetString(data));
 
                 client.SendData(Encoding.ASCII.GetBytes(device.Url("/login")));
-                client.SendData((object)new HTTPMsg { Method = HTTPMsg.GET, Url = device.Url("/status") });
+                var status = new HTTPMsg { Method = HTTPMsg.GET, Url = device.Url("/status"), Headers = new Dictionary<string, string>() };
+                client.SendData((object)status);
+                client.SendData((object)status);
                 client.SendData((object)new HTTPMsg { Method = HTTPMsg.POST, Url = device.Url("/volume"), Data = "level=4" });
 
-                Assert.Equal(new[] { "welcome", "status ok", "posted level=4" }, received);
+                Assert.Equal(new[] { "welcome", "status ok", "status ok", "posted level=4" }, received);
             }
         }
 

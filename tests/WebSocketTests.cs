@@ -61,9 +61,10 @@ namespace AVSwitchSharp.Tests
                 string key = Regex.Match(upgrade, "Sec-WebSocket-Key: (.+)\n").Groups[1].Value;
                 string accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
                 byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
-                    "Sec-WebSocket-Accept: " + accept + "\r\n\r\n");
+                    "Sec-WebSocket-Accept: " + accept + "\r\n\r\n").Concat(new byte[] { 0x81, 5 }).Concat(Encoding.ASCII.GetBytes("first")).ToArray();
                 stream.Write(answer, 0, answer.Length);
                 Assert.True(SpinWait.SpinUntil(() => status.Contains(true), 5000));
+                Assert.True(SpinWait.SpinUntil(() => received.Contains("first"), 5000));
 
                 int first;
                 bool masked;

@@ -24,6 +24,10 @@ namespace AVSwitchSharp.Tests
             Assert.Null(config.GetElement("unit.label").GetValueAsBoolean());
             Assert.Null(config.GetElement("unit.missing.label").GetValueAsString());
             Assert.Null(config.GetElement("unit.missing").GetValueAsLong());
+            Assert.Single(config.GetElementList("unit"));
+            Assert.Equal(5, unit.GetElementList().Count);
+            Assert.Empty(config.GetElement("missing").GetElementList("unit"));
+            Assert.Empty(config.GetElement("missing").GetElementList());
 
             Assert.Equal("rack", unit.GetAttribute("name"));
             Assert.Equal(3, unit.GetAttributeAsInt("id"));
@@ -37,9 +41,10 @@ namespace AVSwitchSharp.Tests
         {
             var switcher = new Element("switcher", new List<Element> { new Element("model", "MX1616"), new Element("locked", true) });
             switcher.SetAttribute("id", "1");
+            switcher.SetAttribute("id", "2");
             switcher.Add(new Element("outputs", "16"));
 
-            Assert.Equal("<switcher id=\"1\"><model>MX1616</model><locked>true</locked><outputs>16</outputs></switcher>",
+            Assert.Equal("<switcher id=\"2\"><model>MX1616</model><locked>true</locked><outputs>16</outputs></switcher>",
                 Regex.Replace(switcher.ToString(), ">\\s+<", "><"));
         }
     }

@@ -58,6 +58,7 @@ namespace Crestron.SimplSharp.CrestronXmlLinq
         public string Value
         {
             get { return Inner.Value; }
+            set { Inner.Value = value; }
         }
     }
 

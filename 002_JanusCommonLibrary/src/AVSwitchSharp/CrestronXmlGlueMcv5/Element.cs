@@ -69,13 +69,15 @@ namespace Janus.Xml
 
         public List<Element> GetElementList(string name)
         {
-            return _element.Elements(name)
+            if (IsNull()) return new List<Element>();
+            return _element.Elements(_element.GetDefaultNamespace() + name)
                 .Select(xElement => new Element(xElement))
                 .ToList();
         }
 
         public List<Element> GetElementList()
         {
+            if (IsNull()) return new List<Element>();
             return _element.Elements()
                 .Select(xElement => new Element(xElement))
                 .ToList();
@@ -195,6 +197,12 @@ namespace Janus.Xml
         public void SetAttribute(string key, string value)
         {
             if (IsNull()) return;
+            XAttribute existing = _element.Attribute(key);
+            if (existing != null)
+            {
+                existing.Value = value;
+                return;
+            }
             var attribute = new XAttribute(key, value);
             _element.Add(attribute);
         }

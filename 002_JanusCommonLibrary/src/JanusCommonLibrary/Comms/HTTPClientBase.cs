@@ -113,7 +113,7 @@ namespace Janus.Comms
         // ACTUAL WORK
         public string GetRequest(string url, Dictionary<string, string> headers, out Dictionary<string, string> respHeaders)
         {
-            if (headers == null){ headers = new Dictionary<string, string>(); }
+            headers = (headers == null) ? new Dictionary<string, string>() : new Dictionary<string, string>(headers);
             if (SessionId != null){ headers.Add("Cookie", "session_id=" + SessionId); }
 
             myDebugger.PrintLine("To Fetch: " + url);
@@ -131,7 +131,7 @@ namespace Janus.Comms
 
             if (AutomaticallyProcessDigest)
             {
-                if (respHeaders.ContainsKey("XWWW-Authenticate") && !headers.ContainsKey("Authorization")) 
+                if ((respHeaders.ContainsKey("XWWW-Authenticate") || respHeaders.ContainsKey("WWW-Authenticate")) && !headers.ContainsKey("Authorization")) 
                 {
                     string www_auth_header;
 
@@ -147,8 +147,8 @@ namespace Janus.Comms
                     // Get Authenticators
                     www_auth_header = www_auth_header.Replace("Digest ", ""); 
                     string[] parms = www_auth_header.Split(',');
-                    var headersDict = parms.Select(value => value.Split('='))
-                                .ToDictionary(pair => pair[0], pair => pair[1].Replace("\"", ""));
+                    var headersDict = parms.Select(value => value.Split(new[] { '=' }, 2))
+                                .ToDictionary(pair => pair[0].Trim(), pair => pair[1].Replace("\"", ""));
 
                     var reqHeaders = GenerateDigestHeaders(url, headersDict["realm"], headersDict["nonce"], headersDict["qop"]);
 

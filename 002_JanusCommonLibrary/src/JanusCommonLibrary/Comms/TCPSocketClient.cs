@@ -53,7 +53,12 @@ namespace Janus.Comms
         public override void ConnectTo(string host, int port, int bufferSize)
         {
             myDebugger.PrintLine("Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
+            TCPClient previous = _client;
             _client = new TCPClient(host, port, bufferSize);
+            if (previous != null)
+            {
+                previous.DisconnectFromServer();
+            }
             _client.ConnectToServerAsync(_onCrestronSocketConnect);
         }
 
@@ -72,7 +77,8 @@ namespace Janus.Comms
         public override void SendData(byte[] theData)
         {
             int numSent = 0;
-            SocketErrorCodes result = _client.SendData(theData, theData.Length);
+            TCPClient client = _client;
+            SocketErrorCodes result = (client == null) ? SocketErrorCodes.SOCKET_NOT_CONNECTED : client.SendData(theData, theData.Length);
 
             if (result == SocketErrorCodes.SOCKET_OK)
             {
@@ -89,7 +95,8 @@ namespace Janus.Comms
         public override void SendDataASync(byte[] theData)
         {
             myDebugger.PrintLine("Attempting asynchronous send of " + theData.Length + " bytes");
-            SocketErrorCodes result = _client.SendDataAsync(theData, theData.Length, _onCrestronSocketSend);
+            TCPClient client = _client;
+            SocketErrorCodes result = (client == null) ? SocketErrorCodes.SOCKET_NOT_CONNECTED : client.SendDataAsync(theData, theData.Length, _onCrestronSocketSend);
 
             if (result != SocketErrorCodes.SOCKET_OK && result != SocketErrorCodes.SOCKET_OPERATION_PENDING)
             {

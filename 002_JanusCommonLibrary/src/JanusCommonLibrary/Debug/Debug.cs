@@ -78,7 +78,7 @@ namespace Janus.Debug
         public Sync Lock { get; private set; }
 
 		// We use the instance as a way of controlling the _enabled which is one of our global variables
-		private static Manager _instance;
+		private static Manager _instance = new Manager();
         private bool _enabled = true;
 		private Manager()
 		{

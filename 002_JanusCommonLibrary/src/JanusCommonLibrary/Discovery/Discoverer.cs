@@ -63,10 +63,11 @@ namespace Janus.Discovery
         protected void RaiseDiscovery(T found)
         {
             myDebugger.PrintLine("RaiseDiscovery");
-            if (_DeviceDiscovered != null)
+            DiscoveredEventHandler handler = _DeviceDiscovered;
+            if (handler != null)
             {
                 myDebugger.PrintLine("RaiseDiscovery1");
-                _DeviceDiscovered(this, found);
+                handler(this, found);
             }
         }
     }

@@ -13,7 +13,7 @@ namespace Janus.Utils
 		public static int? ParseOrNull(string value)
 		{
 			long? val = Long.ParseOrNull(value);
-			if (!val.HasValue) return null;
+			if (!val.HasValue || val.Value < int.MinValue || val.Value > int.MaxValue) return null;
 			return (int?)val.Value;
 		}
 	}

@@ -13,7 +13,7 @@ namespace Janus.Utils
 		public static ushort? ParseOrNull(string value)
 		{
 			long? val = Long.ParseOrNull(value);
-			if (!val.HasValue) return null;
+			if (!val.HasValue || val.Value < ushort.MinValue || val.Value > ushort.MaxValue) return null;
 			return (ushort?)val.Value;
 		}
 	}

@@ -14,10 +14,11 @@ namespace Janus.Comms
 		{
 			string text = null;
 			respHeaders = new Dictionary<string, string>();
+			HttpClient httpClient = null;
 			try
 			{
 
-				HttpClient httpClient = new HttpClient();
+				httpClient = new HttpClient();
 				if (Username != null && Password != null)
 				{
 					if (headers == null || !headers.ContainsKey("Authorization")) {
@@ -75,6 +76,13 @@ namespace Janus.Comms
 			{
 				myDebugger.PrintLine("Exception: " + ex.ToString());
 			}
+			finally
+			{
+				if (httpClient != null)
+				{
+					httpClient.Dispose();
+				}
+			}
 
 			return text;
 		}
@@ -91,10 +99,11 @@ namespace Janus.Comms
 
 			myDebugger.PrintLine("To Fetch: " + url);
 			byte[] data = ASCIIEncoding.ASCII.GetBytes(postData);
+			HttpClient httpClient = null;
 			try
 			{
 				HttpClientRequest httpClientRequest = new HttpClientRequest();
-				HttpClient httpClient = new HttpClient();
+				httpClient = new HttpClient();
                 var test = new UrlParser(url);
 				myDebugger.PrintLine("PostRequest url=" + url);
 				myDebugger.PrintLine("PostRequest postData=" + postData);
@@ -127,7 +136,6 @@ namespace Janus.Comms
 				if (string.IsNullOrEmpty(text)) {
 					text = httpClientResponse.Code.ToString();
 				}
-				httpClient.Dispose();
 			}
 			catch (HttpException e)
 			{
@@ -136,6 +144,13 @@ namespace Janus.Comms
 			catch (Exception ex)
 			{
 				myDebugger.PrintLine("Exception: " + ex.ToString());
+			}
+			finally
+			{
+				if (httpClient != null)
+				{
+					httpClient.Dispose();
+				}
 			}
 
 			myDebugger.PrintLine("Got response: " + text);

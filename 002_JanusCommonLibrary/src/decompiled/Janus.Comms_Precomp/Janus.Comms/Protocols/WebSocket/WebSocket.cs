@@ -208,10 +208,17 @@ namespace Janus.Comms
 					if (onConnectionStatusChanged != null) { 
 						onConnectionStatusChanged (true);
 					}
+
+					// frames that came in the same read as the upgrade response
+					byte[] rest = new byte[pre_negotiated_buffer.Length - pre_negotiated_buffer.IndexOf("\r\n\r\n") - 4];
+					Array.Copy(theData, theData.Length - rest.Length, rest, 0, rest.Length);
+					RX(this, rest);
 				}
 				else
 				{
 				    //disconnect
+					tcpClient.SocketStatusChange -= new J_SocketStatusChangeEventHandler(pre_negotiated_ConnectionChange);
+					tcpClient.Disconnect();
                     Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
 					if (onConnectionStatusChanged != null) { 
 						onConnectionStatusChanged (false);
@@ -356,6 +363,7 @@ namespace Janus.Comms
 			
 			do {
 				doOuterWhile = false;
+				isMasked = false;
 				
 				
 				//how much is there in the array
@@ -468,7 +476,7 @@ namespace Janus.Comms
 										secondaryBuffer[posInSecondaryBuffer] = RXBuffer[i];
 										if (isMasked)
 										{
-											secondaryBuffer[posInSecondaryBuffer] = (byte)(secondaryBuffer[mi] ^ mask[mi % 4]);
+											secondaryBuffer[posInSecondaryBuffer] = (byte)(secondaryBuffer[posInSecondaryBuffer] ^ mask[mi % 4]);
 										}
 										posInSecondaryBuffer++;
 									}
@@ -487,6 +495,12 @@ namespace Janus.Comms
 							case 9:
 							{
 								byte[] tmp;
+								// the pong carries the ping's data
+								tmpBuffer = new byte[payloadLen];
+								for (int i = 0; i < payloadLen; i++)
+								{
+									tmpBuffer[i] = (byte)(RXBuffer[maskStartOffset + i] ^ mask[i % 4]);
+								}
 								tmp = ToWebSocketPacket(tmpBuffer);
 								tmp[0] = 138;
 								tcpClient.SendDataASync(tmp);
