@@ -78,7 +78,7 @@ namespace Janus.Debug
         public Sync Lock { get; private set; }
 
 		// We use the instance as a way of controlling the _enabled which is one of our global variables
-		private static Manager _instance;
+		private static volatile Manager _instance;
 		private static readonly object _instanceLock = new object();
         private bool _enabled = true;
 		private Manager()
@@ -98,11 +98,14 @@ namespace Janus.Debug
         {
             get
             {
-                lock (_instanceLock)
+                if (_instance == null)
                 {
-                    if (_instance == null)
+                    lock (_instanceLock)
                     {
-                        _instance = new Manager();
+                        if (_instance == null)
+                        {
+                            _instance = new Manager();
+                        }
                     }
                 }
                 return _instance;
