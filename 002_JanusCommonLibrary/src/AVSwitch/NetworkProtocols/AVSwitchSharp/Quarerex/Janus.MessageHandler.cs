@@ -337,11 +337,11 @@ namespace Janus.MessageHandler
         /// </summary>
         protected virtual void OnConnected()
         {
-            SetConnectState(OPERATIONAL);
             if (_lstMessages.Count > 0)
             {
                 SendNextMessage();
             }
+            SetConnectState(OPERATIONAL);
             if (PING_TIME_PERIOD > 0)
             {
                 // Start our 'ping' timer for heart beat
