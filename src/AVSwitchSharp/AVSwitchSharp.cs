@@ -120,7 +120,7 @@ namespace AVSwitchSharp
 
 		private void ConnectionStateChanged(int newState, int oldState)
 		{
-			if (newState == 32767)
+			if (newState == MessageHandler.OPERATIONAL)
 			{
 				_debug.PrintLine("CONNECTED");
 				if ((_connected == null) || ((_connected == false) && _connected.HasValue))

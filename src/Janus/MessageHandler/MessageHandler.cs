@@ -46,7 +46,7 @@ namespace Janus.MessageHandler
         private Printer _debug;
         private CommsInterface _comms;
         private bool _commsOpen = false;
-        private int _connectState = 0;
+        private int _connectState = NOT_CONNECTED;
 
         // Public members
         /// <summary>
@@ -136,7 +136,7 @@ namespace Janus.MessageHandler
         {
             _debug.PrintLine("openComms() " + _connectState);
             _commsOpen = true;
-            if (_connectState == 0)
+            if (_connectState == NOT_CONNECTED)
             {
                 Connect();
             }
@@ -167,7 +167,7 @@ namespace Janus.MessageHandler
 
                 Disconnect(false);
 
-                SetConnectState(0);
+                SetConnectState(NOT_CONNECTED);
             }
         }
 
@@ -514,12 +514,12 @@ namespace Janus.MessageHandler
         private void Connect()
         {
             _debug.PrintLine("Connect() " + _connectState);
-            if (_connectState == 0)
+            if (_connectState == NOT_CONNECTED)
             {
                 _debug.PrintLine("_connect()");
                 _currentMessage = null;
                 _inputBuffer = "";
-                SetConnectState(1);
+                SetConnectState(CREATING_CONNECTION);
                 _comms.Connect();
                 if (CONNECTION_TIMEOUT > 0)
                 {
@@ -542,7 +542,7 @@ namespace Janus.MessageHandler
         {
             _debug.PrintLine("Failed to connect after trying to " + CONNECTION_TIMEOUT + "ms.  Disconnecting");
             _connectingFailedTimer = null;
-            if (_connectState == 1)
+            if (_connectState == CREATING_CONNECTION)
             {
                 Disconnect(true);
             }
@@ -555,7 +555,7 @@ namespace Janus.MessageHandler
         private void Disconnect(bool discardRetryQueue)
         {
             _debug.PrintLine("Disconnect()");
-            if (_connectState > 0)
+            if (_connectState > NOT_CONNECTED)
             {
                 if (_connectState == OPERATIONAL && _currentMessage != null)
                 {
@@ -585,7 +585,7 @@ namespace Janus.MessageHandler
                     }
                 }
                 _comms.Disconnect();
-                SetConnectState(0);
+                SetConnectState(NOT_CONNECTED);
                 bool keepDisconnected;
                 int reconnectTime;
                 OnDisconnected(out keepDisconnected, out reconnectTime);
@@ -619,7 +619,7 @@ namespace Janus.MessageHandler
             _debug.PrintLine("OnConnectionStatusChanged(" + connected + ")");
             if (connected)
             {
-                SetConnectState(2);
+                SetConnectState(CONNECTED);
                 OnConnected();
                 // When connected reset the disconnet timer
                 if (_deferredConnectTimer != null)
@@ -670,7 +670,7 @@ namespace Janus.MessageHandler
                 bool keepDisconnected;
                 int reconnectSecs;
                 OnDisconnected(out keepDisconnected, out reconnectSecs);
-                SetConnectState(0);
+                SetConnectState(NOT_CONNECTED);
                 if (_commsOpen && !keepDisconnected)
                 {
                     reconnectSecs = (reconnectSecs > 0) ? reconnectSecs : DEFERRED_CONNECT_TIME;

@@ -178,7 +178,7 @@ namespace Janus.MessageHandler
         public void markAsQueued() { _queueTimestamp = System.DateTime.Now.Ticks; }
         public long getQueueAge() {
             if (_queueTimestamp < 0) { return 0; } // Has not been queued
-            return (System.DateTime.Now.Ticks - _queueTimestamp) / 10000000; // 100-nanosecond time, convert to seconds
+            return (System.DateTime.Now.Ticks - _queueTimestamp) / TimeSpan.TicksPerSecond; // 100-nanosecond time, convert to seconds
         }
 
     }
