@@ -123,7 +123,7 @@ namespace AVSwitchSharp
 			if (newState == MessageHandler.OPERATIONAL)
 			{
 				_debug.PrintLine("CONNECTED");
-				if ((_connected == null) || ((_connected == false) && _connected.HasValue))
+				if (_connected != true)
 				{
 					_connected = true;
 					SendConnStatus("CONNECTED", 1);
@@ -132,7 +132,7 @@ namespace AVSwitchSharp
 			else
 			{
 				_debug.PrintLine("DISCONNECTED");
-				if ((_connected == true) && _connected.HasValue)
+				if (_connected == true)
 				{
 					_connected = false;
 					SendConnStatus("DISCONNECTED", 0);
@@ -170,8 +170,7 @@ namespace AVSwitchSharp
                 string devNum = "";
                 if (!(string.IsNullOrEmpty(tag)))
                 {
-                    devNum = tag;
-                    devNum = devNum.Substring(2, 1);//Ax where x is device number
+                    devNum = tag.Substring(2, 1);//Ax where x is device number
                 }
                 else
                 {
@@ -509,7 +508,7 @@ namespace AVSwitchSharp
 			 if (converted == "MODE"){part = "MVW MODE" + par + "\r\n"; tag = "A0" + devNum + "SET MV MODE Resp:MVW MODE";}
 			 else if (converted == "WIDTH"){part = "BLW " + par + "\r\n"; tag = "A0" + devNum + "SET MV BORDER WIDTH Resp:BLW"; }
 			 else if (converted == "SOURCE"){string newPar = par.Replace(",", "."); part = "QVW VS " + newPar + "\r\n"; tag = "A0" + devNum + "SET MV SOURCE Resp:QVW VS"; }
-			 else if (converted == "COLOR"){string newPar = par.Replace(",", "."); part = "BLC " + newPar.ToString() + "\r\n"; tag = "A0" + devNum + "SET MV BORDER COLOR Resp:BLC"; }
+			 else if (converted == "COLOR"){string newPar = par.Replace(",", "."); part = "BLC " + newPar + "\r\n"; tag = "A0" + devNum + "SET MV BORDER COLOR Resp:BLC"; }
 			 command += part;
 			 _debug.PrintLine(command);
              _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), tag, 5000));
@@ -587,7 +586,7 @@ namespace AVSwitchSharp
 
             theTCP.Initialise(Ip_Address, Port, 32000);
             _msgHandlerNew = new AVProConnectMsgHandler(this);
-            _msgHandlerNew.onConnectStateChanged += new Janus.MessageHandler.MessageHandler.ConnectStateChangedEventHandler(ConnectionStateChanged);
+            _msgHandlerNew.onConnectStateChanged += ConnectionStateChanged;
             _msgHandlerNew.Initialize(theTCP);
             _msgHandlerNew.OpenComms();
 

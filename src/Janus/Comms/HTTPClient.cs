@@ -104,7 +104,6 @@ namespace Janus.Comms
 			{
 				HttpClientRequest httpClientRequest = new HttpClientRequest();
 				httpClient = new HttpClient();
-                var test = new UrlParser(url);
 				myDebugger.PrintLine("PostRequest url=" + url);
 				myDebugger.PrintLine("PostRequest postData=" + postData);
 

@@ -19,7 +19,7 @@ namespace Janus.Comms
         public void Initialise(int portNum, OnHttpRequestHandler handler)
         {
             _server.Port = portNum;
-            _server.OnHttpRequest += new OnHttpRequestHandler(handler);
+            _server.OnHttpRequest += handler;
             _server.Open();
 
         }
@@ -32,7 +32,7 @@ namespace Janus.Comms
         {
             _server.Port = portNum;
             _requestHandler = handler;
-            _server.OnHttpRequest += new OnHttpRequestHandler(OnLocalRequestHandler);
+            _server.OnHttpRequest += OnLocalRequestHandler;
             _server.Open();
 
         }

@@ -53,13 +53,13 @@ namespace Janus.Comms
             // raise the event
             if (_DataRX != null)
             {
-                byte[] copy = Encoding.Default.GetBytes(rx.ToString());
+                byte[] copy = Encoding.Default.GetBytes(rx);
                 _DataRX(this, copy);
             }
 
             if (onReceivedFromNetwork != null)
             {
-                byte[] copy = Encoding.Default.GetBytes(rx.ToString());
+                byte[] copy = Encoding.Default.GetBytes(rx);
                 onReceivedFromNetwork(copy);
             }
         }

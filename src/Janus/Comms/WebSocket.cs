@@ -196,13 +196,13 @@ namespace Janus.Comms
 				if (pre_negotiated_buffer.IndexOf("HTTP/1.1 101 Switching Protocols") == 0)
 				{
 				    //it worked! 
-					tcpClient.SocketStatusChange -= new J_SocketStatusChangeEventHandler(pre_negotiated_ConnectionChange);
-					tcpClient.DataRX -= new J_SocketRXEventHandler(pre_negotiated_RX);
-					tcpClient.DataTX -= new J_SocketTXEventHandler(pre_negotiated_TX);
+					tcpClient.SocketStatusChange -= pre_negotiated_ConnectionChange;
+					tcpClient.DataRX -= pre_negotiated_RX;
+					tcpClient.DataTX -= pre_negotiated_TX;
 					
-					tcpClient.SocketStatusChange += new J_SocketStatusChangeEventHandler(ConnectionChange);
-					tcpClient.DataRX += new J_SocketRXEventHandler(RX);
-					tcpClient.DataTX += new J_SocketTXEventHandler(TX);
+					tcpClient.SocketStatusChange += ConnectionChange;
+					tcpClient.DataRX += RX;
+					tcpClient.DataTX += TX;
 
                     Raise_SocketStatusChange(this, J_SocketStatus.CONNECTED);
 					if (onConnectionStatusChanged != null) { 
@@ -217,7 +217,7 @@ namespace Janus.Comms
 				else
 				{
 				    //disconnect
-					tcpClient.SocketStatusChange -= new J_SocketStatusChangeEventHandler(pre_negotiated_ConnectionChange);
+					tcpClient.SocketStatusChange -= pre_negotiated_ConnectionChange;
 					tcpClient.Disconnect();
                     Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
 					if (onConnectionStatusChanged != null) { 
@@ -525,7 +525,7 @@ namespace Janus.Comms
 						
 						
 						// trim the data we have processed.						
-						int totalBytes = (int)payloadLen + maskStartOffset;
+						int totalBytes = payloadLen + maskStartOffset;
 						
 						Array.Copy(RXBuffer, totalBytes, RXBuffer, 0, posInBuffer - totalBytes);
 						
@@ -578,9 +578,9 @@ namespace Janus.Comms
 			secondaryBuffer = new Byte[bufferSize];
 			posInSecondaryBuffer = posInBuffer = 0;
 			tcpClient = new TCPSocketClient();
-			tcpClient.SocketStatusChange += new J_SocketStatusChangeEventHandler(pre_negotiated_ConnectionChange);
-			tcpClient.DataRX += new J_SocketRXEventHandler(pre_negotiated_RX);
-			tcpClient.DataTX += new J_SocketTXEventHandler(pre_negotiated_TX);
+			tcpClient.SocketStatusChange += pre_negotiated_ConnectionChange;
+			tcpClient.DataRX += pre_negotiated_RX;
+			tcpClient.DataTX += pre_negotiated_TX;
 			tcpClient.ConnectTo(host, port, bufferSize);
 		}
 		

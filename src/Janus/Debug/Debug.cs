@@ -310,7 +310,7 @@ namespace Janus.Debug
                         // enable all
                         if (command[1] == "-all")
                         {
-                            string[] value = Instance._allPrinters.Keys.Select(s => s).ToArray();
+                            string[] value = Instance._allPrinters.Keys.ToArray();
                             if (command[2] == "-on")
                             {
                                 foreach (string key in value)

@@ -733,12 +733,10 @@ namespace Janus.MessageHandler
                 while (!string.IsNullOrEmpty(nextInputBuffer))
                 {
                     bool more = false;
-                    bool hasMore = false;
                     bool isAsync = false;
                     try
                     {
                         nextInputBuffer = OnHandleInput(_inputBuffer, msgLastSent, out more, out isAsync);
-                        hasMore = more;
                         if (nextInputBuffer == null)
                         {
                             _debug.PrintLine("_onReceivedFromNetwork nothing more to process (handled = " + didHandleInput +
@@ -748,11 +746,11 @@ namespace Janus.MessageHandler
                         {
                             if (!isAsync && !didHandleInput)
                             {
-                                didHandleInput = !hasMore;
+                                didHandleInput = !more;
                             }
                             _inputBuffer = nextInputBuffer;
                             _debug.PrintLine("_onReceivedFromNetwork complete message, handled = " + didHandleInput +
-                                             " more = " + hasMore + " async = " + isAsync + " input len = " +
+                                             " more = " + more + " async = " + isAsync + " input len = " +
                                              ((_inputBuffer == null) ? 0 : _inputBuffer.Length) + " inputBuffer = " +
                                              _inputBuffer);
                         }
