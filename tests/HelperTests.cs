@@ -33,7 +33,7 @@ namespace AVSwitchSharp.Tests
         [Fact]
         public void UtilityConvertsAndCutsBytes()
         {
-            Assert.Equal(new byte[] { 0x34, 0x12 }, Utility.UInt16ToFormattedString(0x1234));
+            Assert.Equal(new byte[] { 0x34, 0x12 }, Utility.UInt16ToFormattedBytes(0x1234));
             Assert.Equal((ushort)0x1234, Utility.FormattedBytesToUInt16(new byte[] { 0x34, 0x12 }));
             Assert.Equal((ushort)0, Utility.FormattedBytesToUInt16(new byte[] { 0x34 }));
             Assert.Equal(new byte[] { 3, 4 }, Utility.ByteSubstring(new byte[] { 1, 2, 3, 4 }, 2));

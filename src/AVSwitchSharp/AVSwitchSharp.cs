@@ -13,7 +13,7 @@ namespace AVSwitchSharp
 	{
 
 		Printer _debug;
-		AVProConnectMsgHandler _msgHandlerNew;
+		AVProConnectMsgHandler _msgHandler;
 		private RxDataHandler _rxDataHandler;
         string _ConnectionType;
 		string _IPAddress;
@@ -41,7 +41,7 @@ namespace AVSwitchSharp
 		{
 			_debug = Manager.CreatePrinter(this);
 			
-			_msgHandlerNew = new AVProConnectMsgHandler(this);
+			_msgHandler = new AVProConnectMsgHandler(this);
 
 		}
 
@@ -63,13 +63,13 @@ namespace AVSwitchSharp
 			_debug.PrintLine("MessageSendHeartbeat _numberOfUnits " + _numberOfUnits);
             if (_ModelType == Model.SW62)
             {
-                _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 VS\r\n"), "A00STATUS1 POLL Resp:OUT2", 10 * 1000));
+                _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 VS\r\n"), "A00STATUS1 POLL Resp:OUT2", 10 * 1000));
             }
             else if (_ModelType == Model.OTHER)
             {
                 if (_numberOfUnits == 0)
                 {
-                    _msgHandlerNew.AddMessage(
+                    _msgHandler.AddMessage(
                         new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 VS\r\nA00GET OUT0 EAS\r\nA00GET OUT0 MAS\r\n"),
                         "A00POLL Resp:OUT9 MAS",
                         10 * 1000));
@@ -78,7 +78,7 @@ namespace AVSwitchSharp
                 {
                     for (int i = 1; i <= _numberOfUnits; i++)
                     {
-                        _msgHandlerNew.AddMessage(
+                        _msgHandler.AddMessage(
                         new MessageItem(Encoding.Default.GetBytes("A0" + i + "GET OUT0 VS\r\nA0" +
                         i + "GET OUT0 EAS\r\nA0" + i + "GET OUT0 MAS\r\n"),
                         "A0" + i + "POLL Resp:OUT9 MAS",
@@ -91,7 +91,7 @@ namespace AVSwitchSharp
             {
                 if (_numberOfUnits == 0)
                 {
-                    _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 VS\r\nA00GET OUT0 EAS\r\nA00GET OUT0 AS\r\n"),
+                    _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 VS\r\nA00GET OUT0 EAS\r\nA00GET OUT0 AS\r\n"),
                         "A00POLL",
                         10 * 1000));
                 }
@@ -99,7 +99,7 @@ namespace AVSwitchSharp
                 {
                     for (int i = 1; i <= _numberOfUnits; i++)
                     {
-                        _msgHandlerNew.AddMessage(
+                        _msgHandler.AddMessage(
                         new MessageItem(Encoding.Default.GetBytes("A0" + i + "GET OUT0 VS\r\nA0" +
                         i + "GET OUT0 AS\r\n"),
                         "A0" + i + "POLL",
@@ -278,30 +278,30 @@ namespace AVSwitchSharp
             _debug.PrintLine("MessageSendHeartbeat _numberOfUnits " + _numberOfUnits);
             if (_ModelType == Model.SW62)
             {
-                _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 VS\r\n"), "A00STATUS1 Resp:OUT2 VS", 10 * 1000));
+                _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 VS\r\n"), "A00STATUS1 Resp:OUT2 VS", 10 * 1000));
             }
             else if (_ModelType == Model.OTHER)
             {
                 if (_numberOfUnits == 0)
                 {
-                    _msgHandlerNew.AddMessage(
+                    _msgHandler.AddMessage(
                         new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 VS\r\n"),
                         "A00STATUS1 Resp:OUT9 VS",
                         10 * 1000));
-                    _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 EAS\r\n"), "A00STATUS2 Resp:OUT9 EAS", 10 * 1000));
-                    _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 MAS\r\n"), "A00STATUS3 Resp:OUT9 MAS", 10 * 1000));
+                    _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 EAS\r\n"), "A00STATUS2 Resp:OUT9 EAS", 10 * 1000));
+                    _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 MAS\r\n"), "A00STATUS3 Resp:OUT9 MAS", 10 * 1000));
                 }
                 else
                 {
                     for (int i = 1; i <= _numberOfUnits; i++)
                     {
-                        _msgHandlerNew.AddMessage(
+                        _msgHandler.AddMessage(
                         new MessageItem(Encoding.Default.GetBytes("A0" + i + "GET OUT0 VS\r\n"),
                         "A0" + i + "STATUS1 Resp:OUT9 VS", 10 * 1000));
-                        _msgHandlerNew.AddMessage(
+                        _msgHandler.AddMessage(
                         new MessageItem(Encoding.Default.GetBytes("A0" + i + "GET OUT0 EAS\r\n"),
                             "A0" + i + "STATUS2 Resp:OUT9 EAS", 10 * 1000));
-                        _msgHandlerNew.AddMessage(
+                        _msgHandler.AddMessage(
                         new MessageItem(Encoding.Default.GetBytes("A0" + i + "GET OUT0 MAS\r\n"),
                             "A0" + i + "STATUS3 Resp:OUT9 MAS", 10 * 1000));
                     }
@@ -312,17 +312,17 @@ namespace AVSwitchSharp
             {
                 if (_numberOfUnits == 0)
                 {
-                    _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 VS\r\n"), "A00STATUS1 Resp:OUT9 VS", 10 * 1000));
-                    _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 AS IN\r\n"), "A00STATUS2 Resp:OUT9 AS", 10 * 1000));
+                    _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 VS\r\n"), "A00STATUS1 Resp:OUT9 VS", 10 * 1000));
+                    _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes("A00GET OUT0 AS IN\r\n"), "A00STATUS2 Resp:OUT9 AS", 10 * 1000));
                 }
                 else
                 {
                     for (int i = 1; i <= _numberOfUnits; i++)
                     {
-                        _msgHandlerNew.AddMessage(
+                        _msgHandler.AddMessage(
                         new MessageItem(Encoding.Default.GetBytes("A0" + i + "GET OUT0 VS\r\n"),
                         "A0" + i + "STATUS1 Resp:OUT9 VS", 10 * 1000));
-                        _msgHandlerNew.AddMessage(
+                        _msgHandler.AddMessage(
                         new MessageItem(Encoding.Default.GetBytes("A0" + i + "GET OUT0 AS IN\r\n"),
                             "A0" + i + "STATUS1 Resp:OUT9 AS", 10 * 1000));
 
@@ -388,7 +388,7 @@ namespace AVSwitchSharp
             }                            
 
             _debug.PrintLine("Queueing = " + command);
-            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), tag, 5000));
+            _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), tag, 5000));
 
 		}
 
@@ -407,7 +407,7 @@ namespace AVSwitchSharp
 
             string command = "A0" + devNum + "SET OUT" + output + " HP STREAM " + converted + "\r\n";
             _debug.PrintLine("Queueing = " + command);
-            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), "A0" + devNum + "SET OUT" + output + " HP STREAM Resp:OUT" + output + " HP STREAM", 5000));
+            _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), "A0" + devNum + "SET OUT" + output + " HP STREAM Resp:OUT" + output + " HP STREAM", 5000));
 
         }
 
@@ -423,7 +423,7 @@ namespace AVSwitchSharp
             }
             string command = "A0" + devNum + "SET RS PTH OUT" + output + " LEN" + msg.Length + " BR" + Baud.ToString() + "\r" + msg + "\r";
             _debug.PrintLine("Queueing = " + command);
-            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), null, 5000));
+            _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), null, 5000));
         }
 
         public void SetHDBTstreamMX1616(ushort output, ushort status, ushort devNum)
@@ -441,7 +441,7 @@ namespace AVSwitchSharp
 
             string command = "A0" + devNum + "SET OUT" + output + " TP STREAM " + converted + "\r\n";
             _debug.PrintLine("Queueing = " + command);
-            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), "A0" + devNum + "SET OUT" + output + " TP STREAM Resp:OUT" + output + " TP STREAM", 5000));
+            _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), "A0" + devNum + "SET OUT" + output + " TP STREAM Resp:OUT" + output + " TP STREAM", 5000));
 
         }
 
@@ -471,7 +471,7 @@ namespace AVSwitchSharp
             string command = "A0" + devNum + "SET OUT" + output + " EXA " + converted + "\r\n";
 
             _debug.PrintLine("Queueing = " + command);
-            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), "A0" + devNum + "SET OUT" + output + " EXA Resp:OUT" + output + " EXA", 5000));
+            _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), "A0" + devNum + "SET OUT" + output + " EXA Resp:OUT" + output + " EXA", 5000));
         }
 
         public void SetAudioExSetting(ushort mode, ushort devNum)
@@ -483,7 +483,7 @@ namespace AVSwitchSharp
             }
             string command = "A0" + devNum + "SET EXA MODE" + mode + "\r\n";
             _debug.PrintLine("Queueing = " + command);
-            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), "A0" + devNum + "SET EXA MODE" + mode + " Resp:EXA MODE", 5000));
+            _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), "A0" + devNum + "SET EXA MODE" + mode + " Resp:EXA MODE", 5000));
         }
 
         public void SetAudioExModeMX1616(ushort mode, ushort devNum)
@@ -495,7 +495,7 @@ namespace AVSwitchSharp
             }
             string command = "A0" + devNum + "SET EXAMX  MODE" + mode + "\r\n";
             _debug.PrintLine("Queueing = " + command);
-            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), "A0" + devNum + "SET EXAMX  MODE" + mode + " Resp:EXAMX  MODE", 5000));
+            _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), "A0" + devNum + "SET EXAMX  MODE" + mode + " Resp:EXAMX  MODE", 5000));
         }
 		
 		 public void SetMVSetting(SimplSharpString data, SimplSharpString type, ushort devNum)
@@ -511,7 +511,7 @@ namespace AVSwitchSharp
 			 else if (converted == "COLOR"){string newPar = par.Replace(",", "."); part = "BLC " + newPar + "\r\n"; tag = "A0" + devNum + "SET MV BORDER COLOR Resp:BLC"; }
 			 command += part;
 			 _debug.PrintLine(command);
-             _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), tag, 5000));
+             _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), tag, 5000));
 		}
        
         public void SetKeylock(ushort state, ushort devNum)
@@ -526,7 +526,7 @@ namespace AVSwitchSharp
             if (state == 1){command += "ON\r\n";}
             else {command += "OFF\r\n";}
             _debug.PrintLine("Queueing = " + command);
-            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), "A0" + devNum + "SET KEY LOCK Resp:KEY LOCK", 5000));
+            _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), "A0" + devNum + "SET KEY LOCK Resp:KEY LOCK", 5000));
         }
 
         public void SetPrevChannel(ushort chan, ushort devNum)
@@ -538,7 +538,7 @@ namespace AVSwitchSharp
             }
             string command = "A0" + devNum + "SET PVW IN" + chan + "\r\n";
             _debug.PrintLine("Queueing = " + command);
-            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), "A0" + devNum + "SET PVW" + chan + " Resp:PVW IN", 5000));
+            _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), "A0" + devNum + "SET PVW" + chan + " Resp:PVW IN", 5000));
         }
 
 		 public void SetLcdSetting(ushort mode, SimplSharpString type, ushort devNum)
@@ -552,27 +552,27 @@ namespace AVSwitchSharp
 			 part += "\r\n";
 			 command += part;			 
 			 _debug.PrintLine(command);
-			 _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), tag, 5000));
+			 _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes(command), tag, 5000));
 		}
 
         public void SetVideoWallPreset(ushort preset, ushort devNum)
 		{
             string theCmd = "A0" + devNum + "SET VW SSM" + preset + "\r\n";
             _debug.PrintLine("Queueing = " + theCmd);
-            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(theCmd), "A0" + devNum + "SET VW SSM Resp:VW SSM", 5000));
+            _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes(theCmd), "A0" + devNum + "SET VW SSM Resp:VW SSM", 5000));
 		}
         public void RecallVideoWallPreset(ushort preset, ushort devNum)
         {
             string theCmd = "A0" + devNum + "SET VW PSM" + preset + "\r\n";
             _debug.PrintLine("Queueing = " + theCmd);
-            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(theCmd), "A0" + devNum + "SET VW PSM Resp:VW PSM", 5000));
+            _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes(theCmd), "A0" + devNum + "SET VW PSM Resp:VW PSM", 5000));
         }
 
         public void SetVideoWall(SimplSharpString cmd, ushort devNum)
         {
             string theCmd = "A0" + devNum + cmd.ToString() + "\r\n";
             _debug.PrintLine("Queueing = " + theCmd);
-            _msgHandlerNew.AddMessage(new MessageItem(Encoding.Default.GetBytes(theCmd), "A0" + devNum + "SET VW Resp:VW", 5000));
+            _msgHandler.AddMessage(new MessageItem(Encoding.Default.GetBytes(theCmd), "A0" + devNum + "SET VW Resp:VW", 5000));
         }
 		#endregion
         public void CreateTCPConnection(string Ip_Address, ushort Port)
@@ -585,10 +585,10 @@ namespace AVSwitchSharp
             Janus.Comms.TCPSocketClient theTCP = new Janus.Comms.TCPSocketClient();
 
             theTCP.Initialise(Ip_Address, Port, 32000);
-            _msgHandlerNew = new AVProConnectMsgHandler(this);
-            _msgHandlerNew.onConnectStateChanged += ConnectionStateChanged;
-            _msgHandlerNew.Initialize(theTCP);
-            _msgHandlerNew.OpenComms();
+            _msgHandler = new AVProConnectMsgHandler(this);
+            _msgHandler.onConnectStateChanged += ConnectionStateChanged;
+            _msgHandler.Initialize(theTCP);
+            _msgHandler.OpenComms();
 
             CreateConnection();
         }
@@ -601,10 +601,10 @@ namespace AVSwitchSharp
             _serialPort = new Janus.Comms.J_SerialPort();
             _serialPort.SerialTxDelegate = serialOut;
             _debug.PrintLine("Serial connection created");
-            _msgHandlerNew = new AVProConnectMsgHandler(this);
-            _msgHandlerNew.onConnectStateChanged += ConnectionStateChanged;
-            _msgHandlerNew.Initialize(_serialPort);
-            _msgHandlerNew.OpenComms();
+            _msgHandler = new AVProConnectMsgHandler(this);
+            _msgHandler.onConnectStateChanged += ConnectionStateChanged;
+            _msgHandler.Initialize(_serialPort);
+            _msgHandler.OpenComms();
 
             CreateConnection();
         }

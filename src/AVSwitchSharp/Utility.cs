@@ -13,7 +13,7 @@ namespace AVSwitchSharp
 			return (ushort)(bytes[0] + (bytes[1] << 8));
 		}
 
-		public static byte[] UInt16ToFormattedString(ushort value)
+		public static byte[] UInt16ToFormattedBytes(ushort value)
 		{
 			return new byte[2]
 			{

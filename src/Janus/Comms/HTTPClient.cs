@@ -60,9 +60,9 @@ namespace Janus.Comms
 					} else {
                         myDebugger.PrintLine("Response headers:");
 
-                        foreach (HttpHeader item2 in httpClientResponse.Header) {
-                            respHeaders[item2.Name] = item2.Value;
-                            myDebugger.PrintLine(item2.Name + ": " + item2.Value);
+                        foreach (HttpHeader header in httpClientResponse.Header) {
+                            respHeaders[header.Name] = header.Value;
+                            myDebugger.PrintLine(header.Name + ": " + header.Value);
                         }
                     }
 					text = httpClientResponse.ContentString;
@@ -109,21 +109,21 @@ namespace Janus.Comms
 
                 if (headers != null)
 				{
-					foreach (KeyValuePair<string, string> item2 in headers)
+					foreach (KeyValuePair<string, string> item in headers)
 					{
-						if (item2.Key == "User-Agent")
+						if (item.Key == "User-Agent")
 						{
-							httpClient.UserAgent = item2.Value;
+							httpClient.UserAgent = item.Value;
 						}
-						else if (item2.Key == "Content-Type")
+						else if (item.Key == "Content-Type")
 						{
-							httpClientRequest.Header.ContentType = item2.Value;
+							httpClientRequest.Header.ContentType = item.Value;
 						}
-						else if (item2.Key == "KeepAlive")
+						else if (item.Key == "KeepAlive")
 						{
-							httpClient.KeepAlive = item2.Value == "true";
+							httpClient.KeepAlive = item.Value == "true";
 						}
-						httpClientRequest.Header.SetHeaderValue(item2.Key, item2.Value);
+						httpClientRequest.Header.SetHeaderValue(item.Key, item.Value);
 					}
 				}
 				httpClientRequest.RequestType = RequestType.Post;

@@ -157,8 +157,8 @@ namespace Janus.Comms
                 }
                 else if (respHeaders.ContainsKey("Set-Cookie"))
                 {
-                    string ckie = respHeaders["Set-Cookie"];
-                    string[] parms = ckie.Split(';');
+                    string cookie = respHeaders["Set-Cookie"];
+                    string[] parms = cookie.Split(';');
                     var kv = parms.Select(value => value.Split('='))
                                 .ToDictionary(pair => pair[0], pair => pair.Length>1?pair[1].Replace(" ", ""):"");
 

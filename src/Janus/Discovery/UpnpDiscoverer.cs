@@ -161,11 +161,11 @@ namespace Janus.Discovery
                             //The server is where we'll send messages to - so grab the IP of the response
                             ip = ip.Substring(0, ip.IndexOf(":"));
 
-                            string location = null;
+                            string description = null;
                             try
                             {
                                 //Request the xml document that provides the output
-                                location = httpFetch.GetRequest(url, null);
+                                description = httpFetch.GetRequest(url, null);
                             }
                             catch
                             {
@@ -173,14 +173,14 @@ namespace Janus.Discovery
                             }
 
                             //If no response is returned it is not a UPnP device
-                            if (null != location)
+                            if (null != description)
                             {
                                 myDebugger.PrintLine("Returning: " + ip);
                                 UpnpDevice result = null;
                                 try
                                 {
                                     //Extract the DeviceDescription using an xml parser
-                                    Element dd = Element.Parse(location);
+                                    Element dd = Element.Parse(description);
                                     Element e = dd.GetElement("device");
                                     result = new UpnpDevice();
                                     result.DeviceType = e.GetElement("deviceType").GetValueAsString();

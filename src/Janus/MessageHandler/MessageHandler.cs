@@ -668,19 +668,19 @@ namespace Janus.MessageHandler
                 }
 
                 bool keepDisconnected;
-                int reconnectSecs;
-                OnDisconnected(out keepDisconnected, out reconnectSecs);
+                int reconnectTime;
+                OnDisconnected(out keepDisconnected, out reconnectTime);
                 SetConnectState(NOT_CONNECTED);
                 if (_commsOpen && !keepDisconnected)
                 {
-                    reconnectSecs = (reconnectSecs > 0) ? reconnectSecs : DEFERRED_CONNECT_TIME;
+                    reconnectTime = (reconnectTime > 0) ? reconnectTime : DEFERRED_CONNECT_TIME;
                     if (_deferredConnectTimer != null)
                     {
                         _deferredConnectTimer.Stop();
                     }
                     _deferredConnectTimer = new AsyncTimer("DeferredConnectTimer");
                     _deferredConnectTimer.Callback += DeferredConnect;
-                    _deferredConnectTimer.CreateTimer(reconnectSecs);
+                    _deferredConnectTimer.CreateTimer(reconnectTime);
                 }
             }
         }
