@@ -8,7 +8,7 @@ using Xunit;
 
 namespace AVSwitchSharp.Tests
 {
-    // Job 12: UPnP discovery, against a device on a second loopback address
+    // UPnP discovery, against a device on a second loopback address
     public class DiscoveryTests
     {
         private const string DESCRIPTION =

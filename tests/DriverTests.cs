@@ -9,7 +9,7 @@ using Xunit;
 
 namespace AVSwitchSharp.Tests
 {
-    // Jobs 1 to 9: AVSwitchCS driving the switcher stand-in
+    // AVSwitchCS driving the switcher stand-in
     public class DriverTests
     {
         private const ushort SW62 = 0, OTHER = 1, MX1616 = 2;
@@ -153,8 +153,8 @@ namespace AVSwitchSharp.Tests
             }
         }
 
-        // Jobs 5 to 8: each command reaches the switcher and its reply completes it, so the route queued
-        // after them comes back without a time-out or a reconnect
+        // The output, front panel, multiviewer and video wall commands: each reaches the switcher and its
+        // reply completes it, so the route queued after them comes back without a time-out or a reconnect
         private static void AssertEachCompletes(Rig rig, params string[] received)
         {
             rig.Driver.SetOutputToInput(1, 2, 1, "VIDEO");

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace AVSwitchSharp.Tests
 {
-    // Job 18: MAC addresses, the ParseOrNull helpers and Utility's byte helpers
+    // MAC addresses, the ParseOrNull helpers and Utility's byte helpers
     public class HelperTests
     {
         [Fact]

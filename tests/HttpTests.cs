@@ -14,7 +14,7 @@ using Xunit;
 
 namespace AVSwitchSharp.Tests
 {
-    // Jobs 13 and 14: HTTPClient and HTTPServer against loopback peers
+    // HTTPClient and HTTPServer against loopback peers
     public class HttpTests
     {
         private static string Md5(string text)

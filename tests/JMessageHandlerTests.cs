@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AVSwitchSharp.Tests
 {
-    // Job 11: the 001 message queue
+    // J_MessageHandler.MessageHandler, the small message queue
     public class JMessageHandlerTests
     {
         [Fact]

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace AVSwitchSharp.Tests
 {
-    // Job 16: the licence check stays in force; no key is made
+    // The licence check stays in force; no key is made
     public class LicensingTests
     {
         [Fact]

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace AVSwitchSharp.Tests
 {
-    // Job 10: Janus.MessageHandler.MessageHandler, as AVSwitchCS and AVProConnectMsgHandler use it
+    // Janus.MessageHandler.MessageHandler, as AVSwitchCS and AVProConnectMsgHandler use it
     public class MessageQueueTests
     {
         private const ushort OTHER = 1;

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace AVSwitchSharp.Tests
 {
-    // Job 15: the WebSocket client against a loopback WebSocket server
+    // The WebSocket client against a loopback WebSocket server
     public class WebSocketTests
     {
         // Reads one frame: its first byte, whether it was masked, and the unmasked payload

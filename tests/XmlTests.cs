@@ -5,7 +5,7 @@ using Xunit;
 
 namespace AVSwitchSharp.Tests
 {
-    // Job 17: XML access through Janus.Xml.Element
+    // XML access through Janus.Xml.Element
     public class XmlTests
     {
         [Fact]
